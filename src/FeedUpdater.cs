@@ -17,10 +17,12 @@ namespace BRIDAVEL.Class.Boot;
 ///   <item>文件被锁定无法替换就跳过：只写日志，下次启动重试。</item>
 /// </list>
 /// 源按顺序尝试：学校内网 IP → 本机 DNS 名 → tailnet 名（内网优先）。
+/// 设了环境变量 BRIDAVEL_FEED（一个或多个地址，以 ; 分隔）时用它代替内置源列表。
 /// </summary>
 internal static class FeedUpdater
 {
     private static readonly string[] Sources =
+        Environment.GetEnvironmentVariable("BRIDAVEL_FEED")?.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? new[]
     {
         "http://192.168.1.81:8899",
         "http://feedhost.example:8899",
