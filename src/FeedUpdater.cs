@@ -63,7 +63,8 @@ internal static class FeedUpdater
         }
         finally
         {
-            try { mutex?.ReleaseMutex(); mutex?.Dispose(); } catch { }
+            try { mutex?.ReleaseMutex(); } catch { }
+            mutex?.Dispose();
         }
     }
 

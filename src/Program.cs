@@ -31,6 +31,7 @@ internal static class Program
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
         var updateDir = Path.Combine(baseDir, UpdateFolderName);
         var pendingPath = Path.Combine(updateDir, UpdatePlan.FileName);
+        var anotherApplying = false;
 
         try
         {
@@ -55,6 +56,7 @@ internal static class Program
             }
             else if (File.Exists(pendingPath))
             {
+                anotherApplying = true;
                 BootLog.Write(updateDir, "另一个引导器正在应用更新，本次跳过替换直接启动");
             }
         }
@@ -68,7 +70,8 @@ internal static class Program
 
         // 网络自更新在启动主程序之前同步执行；feed 构建号和本机标记一致
         // 几乎是每次启动的常态，无网络时由 manifest 时间预算和离线标记限住耗时。
-        try { FeedUpdater.TryUpdate(baseDir); }
+        // 另一个引导器正在应用更新时不做：两边同时覆盖安装文件会把新版本弄乱。
+        try { if (!anotherApplying) FeedUpdater.TryUpdate(baseDir); }
         catch (Exception ex) { BootLog.Write(updateDir, "网络自更新跳出异常，照常启动：" + ex.Message); }
 
         if (updateOnly)
@@ -128,8 +131,9 @@ internal static class Program
         {
             if (sb.Length > 0)
                 sb.Append(' ');
-            if (arg.IndexOf(' ') >= 0 || arg.IndexOf('\t') >= 0)
-                sb.Append('"').Append(arg.Replace("\"", "\\\"")).Append('"');
+            // 空参数也要加引号才不会丢；结尾的反斜杠加倍，免得把收尾的引号转义掉
+            if (arg.Length == 0 || arg.IndexOf(' ') >= 0 || arg.IndexOf('\t') >= 0)
+                sb.Append('"').Append(arg.Replace("\"", "\\\"")).Append('\\', arg.Length - arg.TrimEnd('\\').Length).Append('"');
             else
                 sb.Append(arg);
         }
@@ -145,7 +149,16 @@ internal static class Program
             _applyMutex = new Mutex(false, ApplyMutexName);
             // 2 秒：等不到就不等，这种并发本来就罕见（要两个引导器同时起），
             // 等不到只是退回到"直接启动"的保守兜底。
-            return _applyMutex.WaitOne(TimeSpan.FromSeconds(2));
+            if (_applyMutex.WaitOne(TimeSpan.FromSeconds(2)))
+                return true;
+            _applyMutex.Dispose();
+            _applyMutex = null;
+            return false;
+        }
+        catch (AbandonedMutexException)
+        {
+            // 上一个引导器应用中途崩溃留下的遗弃互斥量：此时已归本进程所有
+            return true;
         }
         catch
         {

@@ -32,7 +32,8 @@ internal static class UpdateApplier
         try
         {
             var plan = UpdatePlan.Load(pendingPath, updateDir);
-            if (plan == null)
+            // payload 必须是 update 目录下的相对路径，否则会从别处复制文件进来再把那个目录删掉
+            if (plan == null || !IsSafeRelativePath(plan.Payload))
             {
                 BootLog.Write(updateDir, "pending 文件无效（格式错或 payload 缺失），已隔离");
                 Quarantine(pendingPath);

@@ -34,11 +34,14 @@ public class BootTests
     [InlineData("version=2.0\n")]
     [InlineData("version=2.0\npayload=missing\n")]
     [InlineData("version=2.0\npayload=empty\n")]
+    [InlineData("version=2.0\npayload=../../outside\n")]
     public void Job2_QuarantinesBadPlan(string pending)
     {
         using var root = new InstallRoot();
         root.Write("BRIDAVEL.Class.Desktop.dll", "v1");
         Directory.CreateDirectory(Path.Combine(root.Dir, "update/empty"));
+        Directory.CreateDirectory(root.Outside("outside"));
+        File.WriteAllText(root.Outside("outside/a.dll"), "outside");
         root.Write("update/install.failed.20200101000000", "older");
         root.Write("update/install.pending", pending);
 
@@ -49,6 +52,8 @@ public class BootTests
         Assert.Equal(pending, File.ReadAllText(failed));
         Assert.False(root.Exists("update/install.pending"));
         Assert.Equal("v1", root.Read("BRIDAVEL.Class.Desktop.dll"));
+        Assert.False(root.Exists("a.dll"));
+        Assert.True(File.Exists(root.Outside("outside/a.dll")));
         Assert.Equal(new[] { "go" }, root.DesktopArgs());
     }
 
