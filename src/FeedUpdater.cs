@@ -103,7 +103,6 @@ internal static class FeedUpdater
             relative = relative.Substring("payload\\".Length);
         relative = relative.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar);
         var target = Path.GetFullPath(Path.Combine(baseDir, relative));
-        var filename = Path.GetFileName(target);
         var folder = Path.GetDirectoryName(target);
         if (folder == null || !Directory.Exists(folder))
         {
@@ -123,14 +122,13 @@ internal static class FeedUpdater
             if (!Download(plan, temp))
                 return;
 
-            var target2 = Path.Combine(folder, filename);
-            if (File.Exists(target2))
+            if (File.Exists(target))
             {
                 // 只保留原版一份备份（本次升级的回退点）——已有备份不重复写
-                var backup = target2 + ".bak-" + plan.Build;
-                try { if (!File.Exists(backup)) File.Copy(target2, backup, true); } catch { }
+                var backup = target + ".bak-" + plan.Build;
+                try { if (!File.Exists(backup)) File.Copy(target, backup, true); } catch { }
             }
-            File.Copy(temp, target2, true);
+            File.Copy(temp, target, true);
             File.WriteAllText(markerPath, plan.Build);
             BootLog.Write(updateDir, "已自动更新到 " + plan.Build + "：" + relative);
         }
