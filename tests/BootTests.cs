@@ -11,7 +11,7 @@ public class BootTests
     private const string DesktopExe = "BRIDAVEL.Class.Desktop.exe";
 
     [Fact]
-    public void Job1_AppliesStagedUpdate()
+    public void AppliesStagedUpdate()
     {
         using var root = new InstallRoot(desktop: false);
         root.Write("BRIDAVEL.Class.Desktop.dll", "v1");
@@ -35,7 +35,7 @@ public class BootTests
     [InlineData("version=2.0\npayload=missing\n")]
     [InlineData("version=2.0\npayload=empty\n")]
     [InlineData("version=2.0\npayload=../../outside\n")]
-    public void Job2_QuarantinesBadPlan(string pending)
+    public void QuarantinesBadPlan(string pending)
     {
         using var root = new InstallRoot();
         root.Write("BRIDAVEL.Class.Desktop.dll", "v1");
@@ -58,7 +58,7 @@ public class BootTests
     }
 
     [Fact]
-    public void Job3_SweepsResidue()
+    public void SweepsResidue()
     {
         using var root = new InstallRoot(desktop: false);
         root.Write("a.dll.incoming", "");
@@ -76,7 +76,7 @@ public class BootTests
     }
 
     [Fact]
-    public void Job5_StartsDesktopWithSameArguments()
+    public void StartsDesktopWithSameArguments()
     {
         using var root = new InstallRoot();
 
@@ -89,7 +89,7 @@ public class BootTests
     }
 
     [Fact]
-    public void Job6_ReportsMissingOrUnstartableDesktop()
+    public void ReportsMissingOrUnstartableDesktop()
     {
         using var root = new InstallRoot(desktop: false);
         var missing = root.Run(InstallRoot.NoFeed);
@@ -104,7 +104,7 @@ public class BootTests
     }
 
     [Fact]
-    public void Job7_LeavesPlanToTheBootHoldingTheMutex()
+    public void LeavesPlanToTheBootHoldingTheMutex()
     {
         using var root = new InstallRoot();
         root.Write("update/p/a.dll", "new");
@@ -129,7 +129,7 @@ public class BootTests
     }
 
     [Fact]
-    public void Job8_LogStartsAfreshOver256KB()
+    public void LogStartsAfreshOver256KB()
     {
         using var root = new InstallRoot(desktop: false);
         root.Write("update/boot.log", new string('x', 300 * 1024));

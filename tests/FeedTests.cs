@@ -30,7 +30,7 @@ public class FeedTests
     }
 
     [Fact]
-    public void Job4_NewBuildReplacesFileAndKeepsBackup()
+    public void NewBuildReplacesFileAndKeepsBackup()
     {
         using var root = OldInstall();
         var port = Feed.FreePort();
